@@ -14,6 +14,9 @@ namespace SmartLibrary.NetCore
         Cookie = 1,
 
         [Description("İstek/yanıt üst bilgileri")]
-        Header = 2
+        Header = 2,
+
+        [Description("İstek sorgusu (knToken)")]
+        Query = 3
     }
 }

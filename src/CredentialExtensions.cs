@@ -11,9 +11,7 @@ using SmartLibrary.NetCore.Helpers;
 using SmartLibrary.Extensions;
 using SmartLibrary.Crypto.Statics;
 using SmartLibrary.Statics;
-using SmartLibrary.Crypto.Models;
 using System.Diagnostics.Contracts;
-using SmartLibrary.Database.Redis;
 
 namespace SmartLibrary.NetCore;
 
@@ -28,11 +26,11 @@ public static class CredentialExtensions
         context.SetCredential(tokenAsString);
     }
 
-    public static void SetCredential(this HttpContext context, string token)
+    public static void SetCredential(this HttpContext context, string token, DateTime? expiryTime = null)
     {
-        // The storage expiry is always renewed from now, independent of the expiry inside the
-        // token.
-        context.SetTokenDataToContainer(token, DateTime.Now.AddSeconds(AuthContainer.Configuration.CTExpirySeconds), AuthTokenType.Credential);
+        // Without a given expiry the storage expiry is renewed from now, independent of the
+        // expiry inside the token.
+        context.SetTokenDataToContainer(token, expiryTime ?? DateTime.Now.AddSeconds(AuthContainer.Configuration.CTExpirySeconds), AuthTokenType.Credential);
     }
 
     public static Credential SlidingCredentialExpiration(this HttpContext context, Credential model)

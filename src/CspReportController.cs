@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
-using SmartLibrary.Common.Decorators;
-using SmartLibrary.Common.Extensions;
 using SmartLibrary.Common.Helpers;
 using SmartLibrary.Extensions;
 using SmartLibrary.Models;

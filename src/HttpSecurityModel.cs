@@ -410,7 +410,7 @@ namespace SmartLibrary.NetCore
             if (AllowUnsafeInline)
                 parts.Add("'unsafe-inline'");
             if (AddNonce)
-                parts.Add("'nonce-StyleNonceValue'");
+                parts.Add("'nonce-_StyleNonceValue_'");
             return parts;
         }
 
@@ -420,5 +420,68 @@ namespace SmartLibrary.NetCore
     public class CspWorkerSrcOptions : CspSrcOptionsBase
     {
         public CspWorkerSrcOptions() : base("worker-src") { }
+    }
+
+    /// <summary>
+    /// A source-list directive: 'self' by default, 'none' alone with AllowNone, plus further
+    /// sources. ToString gives "directive parts", or an empty string when no part is left.
+    /// </summary>
+    public class CspSrcOptionsBase
+    {
+        protected readonly string directive;
+
+        public CspSrcOptionsBase(string directive)
+        {
+            this.directive = directive;
+        }
+
+        public bool AllowSelf { get; set; } = true;
+
+        public bool AllowNone { get; set; }
+
+        public List<string> AllowedSources { get; set; } = new List<string>();
+
+        public virtual ICollection<string> GetParts()
+        {
+            if (AllowNone)
+                return new List<string> { "'none'" };
+            List<string> parts = new List<string>();
+            if (AllowSelf)
+                parts.Add("'self'");
+            parts.AddRange(AllowedSources);
+            return parts;
+        }
+
+        public override string ToString()
+        {
+            ICollection<string> parts = GetParts();
+            return parts.IsValid() ? directive + " " + string.Join(" ", parts) : string.Empty;
+        }
+    }
+
+    public class CspScriptSrcOptions : CspSrcOptionsBase
+    {
+        public CspScriptSrcOptions() : base("script-src") { }
+
+        public bool AllowUnsafeInline { get; set; }
+
+        public bool AllowUnsafeEval { get; set; }
+
+        public bool AddNonce { get; set; }
+
+        /// <summary>
+        /// 'unsafe-inline', 'unsafe-eval' and the nonce token come after the base sources.
+        /// </summary>
+        public override ICollection<string> GetParts()
+        {
+            ICollection<string> parts = base.GetParts();
+            if (AllowUnsafeInline)
+                parts.Add("'unsafe-inline'");
+            if (AllowUnsafeEval)
+                parts.Add("'unsafe-eval'");
+            if (AddNonce)
+                parts.Add("'nonce-_ScriptNonceValue_'");
+            return parts;
+        }
     }
 }

@@ -7,10 +7,10 @@ namespace SmartLibrary.NetCore;
 
 public static class RefreshTokenExtensions
 {
-    public static void SetRefreshToken(this HttpContext context, string refreshToken)
+    public static void SetRefreshToken(this HttpContext context, string refreshToken, DateTime? expiryTime = null)
     {
         // A null token is ignored; an empty string is still stored.
-        if (refreshToken != null) context.SetTokenDataToContainer(refreshToken, DateTime.Now.AddSeconds(AuthContainer.Configuration.RTExpirySeconds), AuthTokenType.RefreshToken);
+        if (refreshToken != null) context.SetTokenDataToContainer(refreshToken, expiryTime ?? DateTime.Now.AddSeconds(AuthContainer.Configuration.RTExpirySeconds), AuthTokenType.RefreshToken);
     }
 
     public static void SlidingRefreshTokenExpiration(this HttpContext context, string refreshToken)

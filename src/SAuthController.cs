@@ -31,7 +31,7 @@ namespace SmartLibrary.NetCore
                 {
                     var imcResponse = await new RequestModel
                     {
-                        Type = Models.RequestType.Post,
+                        Type = RequestType.POST,
                         Url = AuthContainer.Configuration.IMCAccessPath + "/refreshToken/" + rt,
                         Body = new RefreshTokenRequest
                         {

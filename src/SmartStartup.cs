@@ -14,11 +14,9 @@ using Microsoft.Net.Http.Headers;
 using SmartLibrary.Access;
 using SmartLibrary.Captcha;
 using SmartLibrary.Common;
-using SmartLibrary.Common.Definitions;
 using SmartLibrary.Common.Helpers;
 using SmartLibrary.Common.Statics;
 using SmartLibrary.NetCore.Midlewares;
-using SmartLibrary.NetCore.Providers;
 using SmartLibrary.NetCore.Services;
 using SmartLibrary.Crypto;
 using SmartLibrary.Crypto.Statics;
@@ -218,6 +216,8 @@ public class SmartStartup : IDisposable
             // session value for both the idle and the IO timeout.
             SessionDefinitions.SessionTimeoutMinute = config.SessionTimeoutMinute;
             SessionDefinitions.CookieTimeoutMinute = config.CookieTimeoutMinute;
+            ExceptionConfigs.ExceptionHandlerPath = config.ExceptionHandlerPath;
+            ExceptionConfigs.ExceptionHandlerLog = config.ExceptionHandlerLog;
 
             // A captcha length or type of zero or less keeps the current CaptchaStatics value.
             if (config.CaptchaCodeLenght > 0)
@@ -249,6 +249,8 @@ public class SmartStartup : IDisposable
         {
             if (config.AuthConfig is not null)
                 AuthContainer.Configuration = config.AuthConfig;
+            if (config.AuthTokenShema.IsValid())
+                AuthContainer.Schema = config.AuthTokenShema;
         }
         catch (Exception ex)
         {
@@ -309,6 +311,8 @@ public class SmartStartup : IDisposable
             else
                 builder.Services.AddControllersWithViews();
         }
+        // Browsers post CSP reports as JSON under their own media type.
+        builder.Services.Configure<MvcOptions>(options => options.InputFormatters.OfType<Microsoft.AspNetCore.Mvc.Formatters.TextInputFormatter>().FirstOrDefault(x => x.SupportedMediaTypes.Contains("application/json"))?.SupportedMediaTypes.Add("application/csp-report"));
     }
     private static void SetIISOptions(ref WebApplicationBuilder builder)
     {
@@ -316,6 +320,8 @@ public class SmartStartup : IDisposable
         {
             options.ForwardClientCertificate = false;
         });
+        // Kestrel writes its Server header after every middleware has run, so it is turned off here.
+        builder.WebHost.ConfigureKestrel(options => options.AddServerHeader = false);
     }
     private void SetSessions(ref WebApplicationBuilder builder, StartupConfig config)
     {
@@ -591,6 +597,8 @@ public class SmartStartup : IDisposable
         UseResponseCompression(ref app, isDevelopment, config);
         UseResponseCaching(ref app, config);
         SetResponseHeaders(ref app, config);
+        if (config.UseETagger)
+            Helpers.ApplicationBuilderExtensions.UseETagger(app);
         UseHttpsRedirection(ref app, config);
         SetStaticFiles(ref app, isDevelopment, config);
         UseSession(ref app, config);
@@ -671,10 +679,10 @@ public class SmartStartup : IDisposable
                     context.Response.StatusCode = error.Code;
                     if (ExceptionConfigs.ExceptionHandlerPath.IsValid())
                     {
-                        string host = context.Request.Host.Value.TrimEnd('/');
+                        string host = context.GetHost().TrimEnd('/');
                         // An absolute URL in ExceptionHandlerPath is used as it is. Otherwise the
                         // path is joined to the request host with exactly one slash. For example,
-                        // host "site.com" and path "/error/" give "site.com/error".
+                        // host "http://site.com" and path "/error/" give "http://site.com/error".
                         string baseUrl = ExceptionConfigs.ExceptionHandlerPath.UrlIsValid(false) ? ExceptionConfigs.ExceptionHandlerPath.TrimEnd('/') : host + "/" + ExceptionConfigs.ExceptionHandlerPath.TrimStart('/').TrimEnd('/');
                         // The ErrorRedirect fields are carried to the error page as query values.
                         // The page can then show the code, the trace ID and the request URL.
@@ -751,7 +759,7 @@ public class SmartStartup : IDisposable
                         // the dynamic key. Each response therefore gets its own value. It is also
                         // stored in HttpContext.Items, so views can put the same value on their
                         // inline style and script tags.
-                        string nonceValue = Engines.Dynamic.Encrypt(DateTime.Now.ToString("yyMMddHHmmssfffffff"), Cryptography.Keys.DynamicKey);
+                        string nonceValue = Crypto.Engines.Dynamic.Encrypt(DateTime.Now.ToString("yyMMddHHmmssfffffff"), Cryptography.Keys.DynamicKey);
                         context.Items["NonceValue"] = nonceValue;
 
                         // The style and script placeholders both receive the same nonce. If a
@@ -843,6 +851,8 @@ public class SmartStartup : IDisposable
                         {
                             ctx.Context.Response.StatusCode = StatusCodes.Status404NotFound;
                             ctx.Context.Response.ContentType = "text/plain; charset=utf-8";
+                            // The file's length is already set; the refusal text has its own.
+                            ctx.Context.Response.ContentLength = null;
                             ctx.Context.Response.WriteAsync("Bu dosyaya izin verilmiyor!");
                             // The response body is swapped for a memory stream, so the file
                             // content the static file middleware writes next never reaches the

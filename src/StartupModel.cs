@@ -21,14 +21,14 @@ namespace SmartLibrary.NetCore
             {
                 new EndpointSchema { Order = 1, Name = "captchaImage", Pattern = "captcha/image", Defaults = new { controller = "captcha", action = "image" } },
                 new EndpointSchema { Order = 2, Name = "captchaCheck", Pattern = "captcha/check", Defaults = new { controller = "captcha", action = "check" } },
-                new EndpointSchema { Order = 3, Name = "cspReportLog", Pattern = "cspReport/addLog", Defaults = new { controller = "cspReport", action = "addLog" } },
+                new EndpointSchema { Order = 3, Name = "cspReportLog", Pattern = "cspReport/addLog", Defaults = new { controller = "cspReport", action = "add" } },
                 new EndpointSchema { Order = 20, Name = "areas", Pattern = "{area:exists}/{controller=home}/{action=index}/{id?}" },
                 new EndpointSchema { Order = 30, Name = "default", Pattern = "{controller=home}/{action=index}/{id?}" },
                 new EndpointSchema { Order = 40, Name = "api", Pattern = "api/{controller?}/{action?}/{id?}" },
                 new EndpointSchema { Order = 50, Name = "404", Pattern = "{*url}", Defaults = new { controller = "error", action = "index", code = 404 } }
             };
 
-            this.SqlConnectionStrings = new List<SQLConnectionInfo>();
+            this.SQLConnectionInfos = new List<SQLConnectionInfo>();
         }
 
         public int SessionTimeoutMinute { get; set; } = 30;
@@ -86,7 +86,7 @@ namespace SmartLibrary.NetCore
         public CryptographyConfig Cryptography { get; set; }
 
 
-        public List<SQLConnectionInfo> SqlConnectionStrings { get; set; }
+        public List<SQLConnectionInfo> SQLConnectionInfos { get; set; }
 
         public URLContainerModel URLContainer { get; set; }
 
@@ -194,11 +194,33 @@ namespace SmartLibrary.NetCore
 
 
         public bool UseHttpContextAccessor { get; set; } = true;
+
+        public Dictionary<string, string> AccessTokens { get; set; }
+
+        public Dictionary<string, CacheOptions> SmartData { get; set; }
+
+        public int CaptchaCodeLenght { get; set; }
+
+        public int CaptchaCodeType { get; set; }
+
+        public Dictionary<string, HTMLHeader> HTMLHeaders { get; set; }
+
+        public bool AddNewtonsoftJsonToBuilder { get; set; }
+
+        public bool UserViewRenderService { get; set; }
+
+        public bool PassAPIModelState { get; set; }
+
+        public bool UseForceSSL { get; set; }
+
+        public bool AllowOnlyMinCssAndJs { get; set; }
+
+        public bool UseMicrosoftAuthorization { get; set; }
     }
 
     public class CryptographyConfig
     {
-        public EngineType EngineType { get; set; }
+        public Crypto.Engines.CryptoEngine EngineType { get; set; }
         public string PasswordKey { get; set; }
         public string PhoneNumberKey { get; set; }
         public string IdentityKey { get; set; }

@@ -50,7 +50,7 @@ public static class TokenDataExtensions
                     result = context.Request.Headers[reqKey];
                     // Header values must carry their own prefix, so a token of another kind sent
                     // under the same header is ignored.
-                    if (result.IsValid() && !result.StartsWith("sAuth")) result = null;
+                    if (result.IsValid() && !result.StartsWith(AuthContainer.Schema)) result = null;
                     break;
                 case AuthTokenType.RefreshToken:
                 case AuthTokenType.AccessToken:

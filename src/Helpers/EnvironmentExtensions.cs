@@ -9,7 +9,6 @@ using SmartLibrary.Stream;
 using SmartLibrary.Statics;
 using SmartLibrary.Extensions;
 using Microsoft.Extensions.Hosting;
-using SmartLibrary.Dictionary;
 using SmartLibrary.Models;
 
 namespace SmartLibrary.NetCore.Helpers
