@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using SmartLibrary.Stream;
 using SmartLibrary.NetCore.Services;
+using SmartLibrary.NetCore.Helpers;
+using SmartLibrary.Statics;
 using Microsoft.AspNetCore.Mvc;
 
 namespace SmartLibrary.NetCore
@@ -28,19 +30,19 @@ namespace SmartLibrary.NetCore
         [HttpPost]
         public async Task<ResponseModel> Upload(FileUploadModel model)
         {
-            var response = new ResponseModel();
-            await Task.Delay(0);
             log.Trace("Dosya yükleme başvurusu yapıldı", (string?)null, 0, model);
-            return response;
+            return await uploadEngine.UploadFile(model, Publics.AppID, httpContext.GetHost());
         }
 
         [HttpDelete]
         public async Task<ResponseModel> Remove(string val)
         {
             var response = new ResponseModel();
-            await Task.Delay(0);
             log.Trace("Dosya kaldırma başvurusu yapıldı", (string?)null, 0, val);
-            return response;
+            string filePath = await env.GetPhysicalPathFromUrl(val, "selfcdn");
+            bool removed = System.IO.File.Exists(filePath);
+            if (removed) System.IO.File.Delete(filePath);
+            return response.Success(removed);
         }
 
         #endregion
@@ -50,19 +52,19 @@ namespace SmartLibrary.NetCore
         [HttpPost]
         public async Task<ResponseModel> UploadText([FromBody] TextUploadModel model)
         {
-            var response = new ResponseModel();
-            await Task.Delay(0);
             log.Trace("Metin yükleme başvurusu yapıldı", (string?)null, 0, model);
-            return response;
+            return await uploadEngine.UploadText(model);
         }
 
         [HttpDelete]
         public async Task<ResponseModel> RemoveText(string fileUrl)
         {
             var response = new ResponseModel();
-            await Task.Delay(0);
             log.Trace("Metin kaldırma başvurusu yapıldı", (string?)null, 0, fileUrl);
-            return response;
+            string filePath = await env.GetPhysicalPathFromUrl(fileUrl, "selfcdn");
+            bool removed = System.IO.File.Exists(filePath);
+            if (removed) System.IO.File.Delete(filePath);
+            return response.Success(removed);
         }
 
         #endregion

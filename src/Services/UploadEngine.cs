@@ -133,8 +133,23 @@ namespace SmartLibrary.NetCore.Services
 
                 try
                 {
-                    return response.Success();
+                    if (model.Content.IsNullOrEmpty())
+                        return response.Failed(new ErrorModel { Code = 400, Title = "İçerik Yok!", Message = "Yüklenecek dosya içeriği bulunamadı!" });
 
+                    string appKey = Publics.AppID.SetToLabel();
+                    string folderPath = (model.Reference.IsValid() ? appKey + "/" + model.Reference : appKey).NoneTRChar();
+                    string fileName = (model.Definition.IsValid() ? model.Definition : model.ReferenceId.ToString()).NoneTRChar();
+                    string filePath = webHostEnvironment.SetWwwRootFilePath(folderPath, fileName, "txt");
+                    File.WriteAllText(filePath, model.Content);
+
+                    DateTime uploadTime = DateTime.Now;
+                    return response.Success(new
+                    {
+                        UploadTime = uploadTime,
+                        FilePath = filePath,
+                        FileUri = webHostEnvironment.GetUrlFromPhysicalPath(filePath, new Uri(model.CurrentUrl).GetLeftPart(UriPartial.Authority)),
+                        FileCode = $"{appKey}-{uploadTime:yyMMddHHmmssffffff}-{Generate.RandomCode(8, 1)}"
+                    });
                 }
                 catch (Exception exc)
                 {
