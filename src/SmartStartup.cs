@@ -72,7 +72,7 @@ public class SmartStartup : IDisposable
         Configuration = configuration;
 
         // When no exception log is configured, the logger falls back to the "critical" log.
-        log = (startupConfig is not null && ExceptionConfigs.ExceptionHandlerLog.IsValid()) ? new SLogger(ExceptionConfigs.ExceptionHandlerLog) : new SLogger("critical");
+        log = (startupConfig is not null && startupConfig.ExceptionHandlerLog.IsValid()) ? new SLogger(startupConfig.ExceptionHandlerLog) : new SLogger("critical");
         log.Trace("SmartStartup servisi başlatıldı..");
 
         // An AuthConfig needs the request context, so the HttpContextAccessor switch is forced on
@@ -862,7 +862,8 @@ public class SmartStartup : IDisposable
                         else
                         {
                             IHeaderDictionary headers = ctx.Context.Response.Headers;
-                            headers.Append("Cache-Control", $"public, max-age={cachePeriod}");
+                            // Replaces the Cache-Control that CachingResponse set for every response.
+                            headers["Cache-Control"] = $"public, max-age={cachePeriod}";
                         }
                     },
                 });

@@ -56,7 +56,7 @@ namespace SmartLibrary.NetCore.Services
             var viewResult = razorViewEngine.FindView(actionContext, viewName, false);
             // A missing view is raised as an exception rather than returning empty text.
             if (viewResult?.View == null)
-                throw new ArgumentNullException(@$"""{viewName}"" adlı view bulunamadı!");
+                throw new ArgumentNullException(nameof(viewName), @$"""{viewName}"" adlı view bulunamadı!");
 
             var viewDictionary = new ViewDataDictionary(
                 new Microsoft.AspNetCore.Mvc.ModelBinding.EmptyModelMetadataProvider(),
