@@ -11,8 +11,8 @@ namespace SmartLibrary.NetCore
         public static string GetCookie(this HttpRequest request, string key) => request.Cookies[key];
 
         /// <summary>
-        /// Values are converted from the stored text; a cookie written by SetCookie holds JSON, so
-        /// strings come back in their JSON form.
+        /// Values are converted from the stored text; SetCookie stores a string as it is and other
+        /// values as JSON, so a string comes back unchanged.
         /// </summary>
         public static V GetCookieValue<V>(this HttpContext context, string key) where V : IConvertible => context.Request.Cookies[key].ToValue<V>();
         public static V GetCookieValue<V>(this HttpRequest request, string key) where V : IConvertible => request.Cookies[key].ToValue<V>();

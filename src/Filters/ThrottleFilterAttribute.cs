@@ -52,7 +52,7 @@ namespace SmartLibrary.NetCore.Filters
             if (http.HttpContext.IsBrowserRequest() && AuthContainer.Configuration.ErrorPath.IsValid())
             {
                 string host = http.HttpContext.GetHost();
-                http.Result = new RedirectResult($"{host.TrimEnd('/')}{"/"}{AuthContainer.Configuration.ErrorPath.TrimStart('/').TrimEnd('/')}?code={throttleStatus.Code}&message={System.Web.HttpUtility.UrlEncode(throttleStatus.Message)}&values={System.Web.HttpUtility.UrlEncode(throttleStatus.Values.ToString())}");
+                http.Result = new RedirectResult($"{(AuthContainer.Configuration.ErrorPath.UrlIsValid() ? AuthContainer.Configuration.ErrorPath.TrimEnd('/') : host.TrimEnd('/') + "/" + AuthContainer.Configuration.ErrorPath.TrimStart('/').TrimEnd('/'))}?code={throttleStatus.Code}&message={System.Web.HttpUtility.UrlEncode(throttleStatus.Message)}&values={System.Web.HttpUtility.UrlEncode(throttleStatus.Values.ToString())}");
             }
             else
             {

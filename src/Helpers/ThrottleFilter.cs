@@ -28,7 +28,6 @@ namespace SmartLibrary.NetCore.Helpers
                     {
                         int currentCount = 1;
                         int maxCount = rule.MaxCount;
-                        int maxCountToBlock = rule.AttemptCount > 0 ? maxCount + rule.AttemptCount : maxCount * 2;
 
                         if (rule.PrivateIPs.IsValid())
                         {
@@ -52,6 +51,7 @@ namespace SmartLibrary.NetCore.Helpers
                             }
                         }
 
+                        int maxCountToBlock = rule.AttemptCount > 0 ? maxCount + rule.AttemptCount : maxCount * 2;
                         int multiple = rule.Multiple;
                         int throttle = (int)rule.TimeUnit.GetSeconds(multiple);
                         string cacheKey = $"{ip}-{proSeries}-{throttle}";

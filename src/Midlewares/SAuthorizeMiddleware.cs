@@ -102,8 +102,9 @@ namespace SmartLibrary.NetCore.Midlewares
             // Filter işlemi yapılması gerekiyor mu?
             if (shouldFilter)
             {
-                // An unknown level gives null, and the Code checks below assume a result is always
-                // set.
+                // Anonymous, Limited and ActionLevel are other names of these levels, so every level
+                // a controller carries has an arm; only None or an undefined value set in the
+                // configuration gives null, and the Code checks below assume a result is set.
                 result = authParams.Level switch
                 {
                     AuthFilterLevel.AllowAll => AllowAllFilter.Execute(uniqueIP, processSeries, log, authParams.Throttle),

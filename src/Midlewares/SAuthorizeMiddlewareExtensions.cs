@@ -81,7 +81,7 @@ namespace SmartLibrary.NetCore.Midlewares
 
             #endregion
 
-            url += $"{(url.Contains('?') ? "&" : "?")}message={HttpUtility.UrlEncode(httpStatus.Message)}&returnUrl={returnUrl}&host={host}&referer={referer}";
+            url += $"{(url.Contains('?') ? "&" : "?")}message={HttpUtility.UrlEncode(httpStatus.Message)}&returnUrl={HttpUtility.UrlEncode(returnUrl)}&host={host}&referer={HttpUtility.UrlEncode(referer)}";
 
             context.Response.Redirect(url);
         }
@@ -125,7 +125,7 @@ namespace SmartLibrary.NetCore.Midlewares
             #region URL Oluştur
 
             string baseUrl = AuthContainer.Configuration.DeniedPath.UrlIsValid() ? AuthContainer.Configuration.DeniedPath.TrimEnd('/') : host + "/" + AuthContainer.Configuration.DeniedPath.TrimStart('/').TrimEnd('/');
-            string deniedPageUrl = $"{baseUrl}?code={code}&message={message}&values={values}&host={host}&referer={referer}";
+            string deniedPageUrl = $"{baseUrl}?code={code}&message={message}&values={values}&host={host}&referer={HttpUtility.UrlEncode(referer)}";
 
             #endregion
 
@@ -170,7 +170,7 @@ namespace SmartLibrary.NetCore.Midlewares
             #region URL Oluştur
 
             string baseUrl = AuthContainer.Configuration.ErrorPath.UrlIsValid() ? AuthContainer.Configuration.ErrorPath.TrimEnd('/') : host + "/" + AuthContainer.Configuration.ErrorPath.TrimStart('/').TrimEnd('/');
-            string errorPageUrl = $"{baseUrl}?code={code}&message={message}&values={values}&host={host}&referer={referer}";
+            string errorPageUrl = $"{baseUrl}?code={code}&message={message}&values={values}&host={host}&referer={HttpUtility.UrlEncode(referer)}";
 
             #endregion
 
