@@ -89,8 +89,8 @@ public static class TokenDataExtensions
         if (AuthContainer.Configuration.Containers.Contains(ContextContainer.Header))
         {
             // In header mode session and cookie entries are removed too, even when those
-            // containers are not configured.
-            context.RemoveSession(tokenAccessKey);
+            // containers are not configured (the session only where the app has one).
+            context.Features.Get<Microsoft.AspNetCore.Http.Features.ISessionFeature>()?.Session.Remove(tokenAccessKey);
             context.RemoveCookie(tokenAccessKey);
             var key = type.GetEnumCategory();
             context.RemoveResponseHeader(key);

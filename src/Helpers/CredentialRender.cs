@@ -35,7 +35,7 @@ namespace SmartLibrary.NetCore.Helpers
             try
             {
                 if (token.IsNullOrEmpty()) return null;
-                if (!token.StartsWith(authorizationSchema)) return null;
+                if (!token.StartsWith(authorizationSchema + " ")) return null;
 
                 token = token.Substring(AuthContainer.Schema.Length + 1, token.Length - (AuthContainer.Schema.Length + 1)).TrimStart(' ');
 
