@@ -68,16 +68,29 @@ public class AuthorizationTests
     }
 
     [Fact]
-    public async Task XssInTheQueryIsRefusedEvenWhenItsReportFails()
+    public async Task XssInTheQueryIsRefusedAndReportedOrNotWhenTheReportFails()
     {
-        SecurityDefinitions.ServerSideSecurityReportUri = "http://127.0.0.1:9/cspReport/addLog";
+        var reports = new List<string>();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Logging.ClearProviders();
+        await using var receiver = builder.Build();
+        receiver.MapPost("/report", async (HttpRequest r) => reports.Add(await new StreamReader(r.Body).ReadToEndAsync()));
+        await receiver.StartAsync();
         try
         {
             await using var app = await TestHost.StartAsync(TestHost.Config(new AuthConfig { FilterLevel = AuthFilterLevel.AllowAll }));
             var client = app.GetTestClient();
             Assert.Equal(200, (int)(await client.SendAsync(Req("GET", "/guardProbe/open?q=plain"))).StatusCode);
-            var res = await client.SendAsync(Req("GET", "/guardProbe/open?q=%3Cscript%3Ealert(1)%3C/script%3E"));
-            Assert.Equal(400, (int)res.StatusCode);
+            foreach (var uri in new[] { receiver.Urls.First() + "/report", "http://127.0.0.1:9/report" })
+            {
+                SecurityDefinitions.ServerSideSecurityReportUri = uri;
+                var res = await client.SendAsync(Req("GET", "/guardProbe/open?q=%3Cscript%3Ealert(1)%3C/script%3E"));
+                Assert.Equal(400, (int)res.StatusCode);
+            }
+            string report = Assert.Single(reports);
+            Assert.Contains("\"csp-report\"", report);
+            Assert.Contains("<script>alert(1)</script>", report);
         }
         finally { SecurityDefinitions.ServerSideSecurityReportUri = null; }
     }
