@@ -465,20 +465,16 @@ namespace SmartLibrary.NetCore
 
         public bool AllowUnsafeInline { get; set; }
 
-        public bool AllowUnsafeEval { get; set; }
-
         public bool AddNonce { get; set; }
 
         /// <summary>
-        /// 'unsafe-inline', 'unsafe-eval' and the nonce token come after the base sources.
+        /// 'unsafe-inline' and the nonce token come after the base sources.
         /// </summary>
         public override ICollection<string> GetParts()
         {
             ICollection<string> parts = base.GetParts();
             if (AllowUnsafeInline)
                 parts.Add("'unsafe-inline'");
-            if (AllowUnsafeEval)
-                parts.Add("'unsafe-eval'");
             if (AddNonce)
                 parts.Add("'nonce-_ScriptNonceValue_'");
             return parts;
