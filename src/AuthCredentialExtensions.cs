@@ -26,7 +26,7 @@ namespace SmartLibrary.NetCore
                 context.SetCookie(SessionDefinitions.Credential, authenticationData, model.ExpiryTime);
             }
 
-            if (AuthContainer.Configuration.Containers.Contains(ContextContainer.HeaderCustom))
+            if (AuthContainer.Configuration.Containers.Contains(ContextContainer.Header))
                 context.SetResponseHeader("Authorization", authenticationData);
         }
 
@@ -80,7 +80,7 @@ namespace SmartLibrary.NetCore
                 context.RemoveCookie(SessionDefinitions.Credential);
             }
 
-            if (AuthContainer.Configuration.Containers.Contains(ContextContainer.HeaderCustom))
+            if (AuthContainer.Configuration.Containers.Contains(ContextContainer.Header))
             {
                 context.RemoveSession(SessionDefinitions.Credential);
 
@@ -102,7 +102,7 @@ namespace SmartLibrary.NetCore
             if (authenticationData.IsNullOrEmpty() && AuthContainer.Configuration.Containers.Contains(ContextContainer.Cookie))
                 authenticationData = context.GetCookieValue<string>(SessionDefinitions.Credential);
 
-            if (authenticationData.IsNullOrEmpty() && AuthContainer.Configuration.Containers.Contains(ContextContainer.HeaderCustom))
+            if (authenticationData.IsNullOrEmpty() && AuthContainer.Configuration.Containers.Contains(ContextContainer.Header))
                 authenticationData = context.Request.Headers["Authorization"];
 
             return authenticationData;

@@ -1,4 +1,5 @@
 using SmartLibrary.Common;
+using System.ComponentModel;
 using System.Security.Cryptography.X509Certificates;
 
 namespace SmartLibrary.NetCore
@@ -11,11 +12,16 @@ namespace SmartLibrary.NetCore
         /// <summary>
         /// Yapılandırmaya dahil edilmemiş olanlar için geçici bir liste...
         /// </summary>
+        [Description("Bir filtreleme belirtilmemiş")]
         Undefined,
 
+        [Description("Kullanıcının istek yapılan işlem için izni varsa geçiş ver")]
         Enterprise,
+        [Description("Kullanıcı belirtilen role sahipse geçiş ver")]
         Professional,
+        [Description("Kullanıcı oturumu mevcutsa geçiş ver")]
         Standard,
+        [Description("Tüm istekler geçiş ver")]
         AllowAll
     }
 }

@@ -14,7 +14,7 @@ namespace SmartLibrary.NetCore
         {
             var requestUrl = GetHost(request);
             requestUrl += request.Path;
-            if (request.Path.HasValue)
+            if (request.QueryString.HasValue)
                 requestUrl += request.QueryString.Value;
             return requestUrl;
         }

@@ -9,7 +9,7 @@ namespace SmartLibrary.NetCore
         {
             var request = httpContext.GetHost();
             request += httpContext.Request.Path;
-            if (httpContext.Request.Path.HasValue)
+            if (httpContext.Request.QueryString.HasValue)
                 request += httpContext.Request.QueryString.Value;
             return request;
         }

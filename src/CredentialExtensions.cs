@@ -71,7 +71,7 @@ public static class CredentialExtensions
             try
             {
                 string refreshToken = context.GetRefreshToken();
-                string url = AuthContainer.Configuration.IMCAccessPath + "/logout/" + refreshToken;
+                string url = AuthContainer.Configuration.IMCAccessPath + "/logout/" + Uri.EscapeDataString(refreshToken ?? "");
                 SmartHttp.ReturnResponseModel(new RequestModel() { Url = url, Type = RequestType.GET, });
             }
             catch { }
@@ -114,7 +114,7 @@ public static class CredentialExtensions
             var imcResponse = await SmartHttp.ReturnResponseModelAsync(new RequestModel()
             {
                 Type = RequestType.POST,
-                Url = AuthContainer.Configuration.IMCAccessPath + "/refreshToken/" + (refreshToken ?? accessToken),
+                Url = AuthContainer.Configuration.IMCAccessPath + "/refreshToken/" + Uri.EscapeDataString(refreshToken ?? accessToken),
                 Body = new RefreshTokenRequest
                 {
                     ApplicationCode = Dynamic.Encrypt(Publics.AppID.ToString(), enKey),

@@ -32,7 +32,7 @@ namespace SmartLibrary.NetCore
                     var imcResponse = await new RequestModel
                     {
                         Type = RequestType.POST,
-                        Url = AuthContainer.Configuration.IMCAccessPath + "/refreshToken/" + rt,
+                        Url = AuthContainer.Configuration.IMCAccessPath + "/refreshToken/" + Uri.EscapeDataString(rt ?? ""),
                         Body = new RefreshTokenRequest
                         {
                             ApplicationCode = Dynamic.Encrypt(Publics.AppID.ToString(), enKey),

@@ -6,6 +6,7 @@ using SmartLibrary.Extensions;
 using SmartLibrary.NetCore;
 using SmartLibrary.Logger;
 using SmartLibrary.Common;
+using SmartLibrary.Crypto.Statics;
 
 namespace SmartLibrary.NetCore
 {
@@ -23,7 +24,7 @@ namespace SmartLibrary.NetCore
             {
                 // If decryption or conversion fails, jmxt takes mDT.Default, which then has to
                 // fail the expiry check.
-                DateTime jmxt = Dynamic.Decrypt(vt, "SLA").GetTryValue<DateTime>(mDT.Default);
+                DateTime jmxt = Dynamic.Decrypt(vt, Cryptography.Keys.DynamicKey).GetTryValue<DateTime>(mDT.Default);
 
                 if (jmxt.ExpiryIsValid(false))
                 {

@@ -140,9 +140,9 @@ namespace SmartLibrary.NetCore
 
         private string GetLogDefinition(string logDefinition)
         {
-            // Without an explicit definition the lower-cased controller route value is used; a
-            // request with no controller route value throws here.
-            return logDefinition.IsValid() ? logDefinition : httpContext.Request.RouteValues["controller"].ToString().ToLower().Replace("controller", "");
+            // Without an explicit definition the lower-cased controller route value is used; with no
+            // context or no controller route value the definition stays null.
+            return logDefinition.IsValid() ? logDefinition : httpContext?.Request.RouteValues["controller"]?.ToString().ToLower().Replace("controller", "");
         }
 
         #endregion

@@ -313,9 +313,8 @@ namespace SmartLibrary.NetCore
         /// <param name="updateChanges"></param>
         public void AddAccountTypeID(Int32 id, bool updateChanges = true)
         {
-            // This adds straight to the list instead of calling a model helper like the other Add
-            // methods do, so an ID that is already present is appended again.
-            model.AccountTypeIDs.Add(id);
+            // Like the other Add methods, an ID that is already present is not appended again.
+            if (!model.HasAccountTypeID(id)) model.AccountTypeIDs.Add(id);
             // Passing updateChanges false batches several additions. In that case the caller must
             // trigger a later update, for example through Model or another Add call, or the change
             // stays only in memory for this request.
@@ -467,9 +466,9 @@ namespace SmartLibrary.NetCore
         /// <param name="key">键值</param>
         public void DelParam(string key)
         {
-            // Unlike SetParam, this does not call Update, so the removal is not written back to
-            // the request until some later update runs.
+            // Like SetParam, the removal is written back to the request.
             model.DelParam(key);
+            Update();
         }
         /// <summary>
         /// 设置Root值

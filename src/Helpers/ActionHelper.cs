@@ -28,7 +28,9 @@ namespace SmartLibrary.NetCore.Helpers
 
                 List<MethodInfo> actionMethods = assembly.GetTypes().Where(type => typeof(Controller).IsAssignableFrom(type)).SelectMany(type => type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly)).Where(m => !m.GetCustomAttributes(typeof(CompilerGeneratedAttribute), true).Any()).ToList();
 
-                availables = new List<ProcessModel>();
+                // The list is filled apart and shared only when whole, so a concurrent first call
+                // never sees it half built.
+                var result = new List<ProcessModel>();
                 if (actionMethods.IsValid())
                 {
                     MethodInfo methode;
@@ -87,9 +89,10 @@ namespace SmartLibrary.NetCore.Helpers
                             processModel.Parameters = processParams.ToJson();
                         }
 
-                        availables.Add(processModel);
+                        result.Add(processModel);
                     }
                 }
+                availables = result;
             }
             catch (Exception) { throw; }
 

@@ -38,7 +38,7 @@ namespace SmartLibrary.NetCore.Helpers
                     var response = SmartHttp.ReturnResponseModel(new RequestModel
                     {
                         Type = RequestType.Post,
-                        Url = AuthContainer.Configuration.IMCAccessPath + "/refreshToken/" + refreshToken,
+                        Url = AuthContainer.Configuration.IMCAccessPath + "/refreshToken/" + Uri.EscapeDataString(refreshToken),
                         Body = new RefreshTokenRequest
                         {
                             ApplicationCode = Dynamic.Encrypt(Publics.AppID.ToString(), ImcEncryptionKey),
@@ -55,7 +55,7 @@ namespace SmartLibrary.NetCore.Helpers
                     if (response.IsSuccessful)
                     {
                         var credentialToken = response.Headers()["Authorization"];
-                        credential = CredentialRender.GetFromToken(credentialToken);
+                        credential = CredentialRender.RenderFromToken(credentialToken);
                         context.SetCredential(credential);
                         context.SlidingRefreshTokenExpiration(refreshToken);
                     }

@@ -27,7 +27,8 @@ public static class ImcStandIn
         // the library's TokenRender with the engine and key the app sent.
         app.MapPost("/refreshToken/{token}", (string token, RefreshTokenRequest request, HttpResponse response) =>
         {
-            if (!users.TryGetValue(token, out string user))
+            // The app escapes the token into the path; routing leaves an escaped '/' as it is.
+            if (!users.TryGetValue(Uri.UnescapeDataString(token), out string user))
                 return Results.Json(new { message = "Devam etmek için giriş yapınız!", systemMessage = "Yenileme anahtarı bulunamadı ya da oturum kapatılmış!" }, statusCode: 401);
             string[] info = Dynamic.Decrypt(request.TokenCryptoInfo, dynamicKey)?.Split(' ', 2);
             if (info is not { Length: 2 } || !Enum.TryParse(info[0], out CryptoEngine engine))
@@ -40,7 +41,7 @@ public static class ImcStandIn
 
         app.MapGet("/logout/{token}", (string token) =>
         {
-            users.TryRemove(token, out _);
+            users.TryRemove(Uri.UnescapeDataString(token), out _);
             return Results.Ok();
         });
         return app;

@@ -147,5 +147,9 @@ public class AuthorizationTests
             var res = await client.SendAsync(req);
             Assert.Equal(p.ProSeries, await res.Content.ReadAsStringAsync());
         }
+
+        var outsideAreas = new DefaultHttpContext { Request = { Method = "GET" } };
+        outsideAreas.Request.RouteValues = new() { ["area"] = null, ["controller"] = "Home", ["action"] = "Index" };
+        Assert.Equal("1|WEB|..|HOME|INDEX|GET", outsideAreas.GetProcessSeries(1));
     }
 }

@@ -22,6 +22,12 @@ public class CredTestController(ISmartHttpContext http) : SmartController(http)
 
     public IActionResult Get() => Content(Describe(http.Credential));
 
+    public IActionResult DropLang()
+    {
+        Credential.DelParam("lang");
+        return Ok();
+    }
+
     public IActionResult Remove()
     {
         Credential.Remove();
@@ -74,6 +80,10 @@ public class CredentialTests
         await visitor.SendAsync(HttpMethod.Get, "/credTest/set");
         string headerToken = visitor.Authorization;
         Assert.Equal("7|ayşe|3|tr|True|muhasebe", await visitor.GetStringAsync("/credTest/get"));
+        visitor.Authorization = headerToken;
+        await visitor.SendAsync(HttpMethod.Get, "/credTest/dropLang");
+        headerToken = visitor.Authorization;
+        Assert.Equal("7|ayşe|3||True|muhasebe", await visitor.GetStringAsync("/credTest/get"));
         visitor.Authorization = headerToken;
         Assert.Equal("none", await visitor.GetStringAsync("/credTest/remove"));
         Assert.Equal("none", await visitor.GetStringAsync("/credTest/get"));

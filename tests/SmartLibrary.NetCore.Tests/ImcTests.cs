@@ -24,7 +24,7 @@ public sealed class ImcFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         string users = Path.Combine(Directory.CreateTempSubdirectory("imc-").FullName, "users.json");
-        File.WriteAllText(users, """{ "knrt-ayse": { "ID": 1, "UserName": "ayse", "SystemRoleIDs": [3] }, "knrt-gone": { "ID": 2, "UserName": "gone" } }""");
+        File.WriteAllText(users, """{ "knrt-ayse": { "ID": 1, "UserName": "ayse", "SystemRoleIDs": [3] }, "knrt-gone": { "ID": 2, "UserName": "gone" }, "knrt/deniz+4=": { "ID": 4, "UserName": "deniz" } }""");
         imc = ImcStandIn.Create(["--urls=http://127.0.0.1:0", $"--DynamicKey={Key}", $"--UsersFile={users}"]);
         await imc.StartAsync();
         Url = imc.Urls.First();
@@ -49,6 +49,10 @@ public class ImcTests(ImcFixture imc) : IClassFixture<ImcFixture>
 
         Assert.Equal("1|ayse|3||False|", await visitor.GetStringAsync("/credTest/who"));
         Assert.Contains(SessionDefinitions.Credential + "=", visitor.Cookies);
+
+        // A token with the characters of Base64 reaches IMC whole.
+        visitor.Cookies = $"{SessionDefinitions.RefreshToken}=knrt/deniz+4=";
+        Assert.Equal("4|deniz|||False|", await visitor.GetStringAsync("/credTest/who"));
 
         visitor.Cookies = $"{SessionDefinitions.Credential}=expired; {SessionDefinitions.RefreshToken}=knrt-unknown";
         var response = await visitor.SendAsync(HttpMethod.Get, "/credTest/who");
@@ -97,7 +101,8 @@ public class ImcTests(ImcFixture imc) : IClassFixture<ImcFixture>
     [InlineData(60, "/home", "/home")]
     [InlineData(60, "http://evil.test/", "/")]
     [InlineData(-60, "/home", null)]
-    public async Task SAuthMngSaveStoresBothWithTheGivenLifetimes(int vtSeconds, string urlToRedirect, string location)
+    [InlineData(60, "/home", null, "SLA")] // vt under a key other than the app's DynamicKey
+    public async Task SAuthMngSaveStoresBothWithTheGivenLifetimes(int vtSeconds, string urlToRedirect, string location, string vtKey = ImcFixture.Key)
     {
         await using var app = await StartApp();
         AuthContainer.SystemProcesses = [new ProcessModel { ApplicationID = Publics.AppID, ProLayer = Publics.AppLayer, ProController = "SAuthMng", ProAction = "Save", ProMethode = "POST", AllowType = "allow" }];
@@ -106,7 +111,7 @@ public class ImcTests(ImcFixture imc) : IClassFixture<ImcFixture>
         {
             ["rt"] = "knrt-ayse", ["res"] = "600", ["ces"] = "300", ["urlToRedirect"] = urlToRedirect,
             ["ct"] = new Credential { ID = 5, UserName = "zeynep", ExpiryTime = DateTime.Now.AddHours(1) }.ToTokenString(),
-            ["vt"] = Dynamic.Encrypt(DateTime.Now.AddSeconds(vtSeconds).ToString("yyyy-MM-dd HH:mm:ss"), "SLA"),
+            ["vt"] = Dynamic.Encrypt(DateTime.Now.AddSeconds(vtSeconds).ToString("yyyy-MM-dd HH:mm:ss"), vtKey),
         });
 
         var response = await visitor.SendAsync(HttpMethod.Post, "/sAuthMng/save", form);

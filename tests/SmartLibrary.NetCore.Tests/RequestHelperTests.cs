@@ -68,6 +68,8 @@ public class RequestHelperTests
         Assert.Equal(["http://localhost/", "http://localhost/RoundTripProbe/Read/3", "[n] The value 'x' is not valid."], links);
         links = (await (await client.SendAsync(AuthorizationTests.Req("GET", "/roundTripProbe/links?n=1", accept: "text/html"))).Content.ReadAsStringAsync()).ToModel<string[]>();
         Assert.Equal(Result.AnError, links[2]);
+        // Built outside a request, the controller logs with no definition instead of throwing.
+        Assert.NotNull(new CredTestController(new SmartHttpContext(new HttpContextAccessor(), null)));
     }
 
     [Theory]
