@@ -478,10 +478,10 @@ public class SmartStartup : IDisposable
             {
                 foreach (var item in config.SingletonServices)
                 {
-                    // IHttpContextAccessor is skipped because the UseHttpContextAccessor branch
-                    // above is the only place that registers it. A second registration would give
-                    // the container two entries for the same interface.
-                    if (item.Key.Name == nameof(IHttpContextAccessor))
+                    // IHttpContextAccessor is skipped when the UseHttpContextAccessor branch above
+                    // has registered it. A second registration would give the container two
+                    // entries for the same interface.
+                    if (item.Key.Name == nameof(IHttpContextAccessor) && config.UseHttpContextAccessor)
                         continue;
 
                     builder.Services.AddSingleton(item.Key, item.Value);
@@ -693,7 +693,7 @@ public class SmartStartup : IDisposable
                     {
                         // Without an error page path, the client gets the generic message with
                         // status 500.
-                        context.Response.ContentType = "application/json; charset=utf-8";
+                        context.Response.ContentType = "text/plain; charset=utf-8";
                         await context.Response.WriteAsync(error.Message);
                     }
                 });
@@ -713,14 +713,17 @@ public class SmartStartup : IDisposable
             if (config.CachingResponse)
             {
                 app.UseResponseCaching();
-                // Every response gets public caching for CachingResponseTimeoutMinute minutes,
-                // varied by Accept-Encoding. Compressed and plain copies are therefore cached
-                // separately.
+                // Every response is cached for CachingResponseTimeoutMinute minutes, varied by
+                // Accept-Encoding. Compressed and plain copies are therefore cached separately.
+                // A request that carries a credential gets private caching, so its page is kept
+                // by no shared cache.
                 app.Use(async (context, next) =>
                 {
+                    bool personal = context.Request.Cookies.ContainsKey(SessionDefinitions.Credential) || context.Request.Headers.ContainsKey(HeaderNames.Authorization);
                     context.Response.GetTypedHeaders().CacheControl = new CacheControlHeaderValue
                     {
-                        Public = true,
+                        Public = !personal,
+                        Private = personal,
                         MaxAge = TimeSpan.FromMinutes(config.CachingResponseTimeoutMinute)
                     };
                     context.Response.Headers[HeaderNames.Vary] = new[] { "Accept-Encoding" };
@@ -835,7 +838,7 @@ public class SmartStartup : IDisposable
                 var cachePeriod = isDevelopment ? "600" : (config.StaticsTimeoutMinute * 60).ToString();
                 app.UseStaticFiles(new StaticFileOptions()
                 {
-                    OnPrepareResponse = ctx =>
+                    OnPrepareResponseAsync = async ctx =>
                     {
                         // With AllowOnlyMinCssAndJs on, any .css or .js file whose name lacks
                         // ".min." is refused. ".json" files are excluded from the .js test. For
@@ -853,7 +856,7 @@ public class SmartStartup : IDisposable
                             ctx.Context.Response.ContentType = "text/plain; charset=utf-8";
                             // The file's length is already set; the refusal text has its own.
                             ctx.Context.Response.ContentLength = null;
-                            ctx.Context.Response.WriteAsync("Bu dosyaya izin verilmiyor!");
+                            await ctx.Context.Response.WriteAsync("Bu dosyaya izin verilmiyor!");
                             // The response body is swapped for a memory stream, so the file
                             // content the static file middleware writes next never reaches the
                             // client.

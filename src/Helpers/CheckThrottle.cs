@@ -19,6 +19,7 @@ namespace SmartLibrary.NetCore.Helpers
         /// servers.
         /// </summary>
         private static MemoryCache Cache { get; } = new MemoryCache(new MemoryCacheOptions());
+        private static readonly object countLock = new();
 
         public static HttpStatusModel Execute(string throttleParams, string ip, string proSeries, SLogger log)
         {
@@ -83,9 +84,9 @@ namespace SmartLibrary.NetCore.Helpers
                         {
                             limitSub = limit[1].Split('|');
                             repeat = Convert.ToInt32(limitSub[0]);
-                            // An index of zero is treated as not found, so the override is used
-                            // only when the address appears after the default count.
-                            ipAdressIndex = limit[1].IndexOf(ip);
+                            // Only a whole "|address(" entry matches; an index of zero is treated
+                            // as not found.
+                            ipAdressIndex = limit[1].IndexOf("|" + ip + "(");
                             if (ipAdressIndex > 0)
                             {
                                 sIndex = limit[1].IndexOf('(', ipAdressIndex);
@@ -101,12 +102,16 @@ namespace SmartLibrary.NetCore.Helpers
                         // while different windows count separately.
                         ipSeries = string.Format("{0}-{1}-{2}", ip, proSeries, second);
 
-                        object catchValue = Cache.Get(ipSeries);
-                        if (catchValue != null)
-                            rp = Convert.ToInt32(catchValue) + 1;
-                        // Each request resets the expiry, so a caller who keeps sending never lets
-                        // the window lapse.
-                        Cache.Set(ipSeries, rp, DateTime.Now.AddSeconds(second));
+                        // The window ends a fixed time after its first request; later requests
+                        // count in it without moving its end. The lock keeps concurrent counts whole.
+                        DateTime expiry = DateTime.Now.AddSeconds(second);
+                        lock (countLock)
+                        {
+                            object catchValue = Cache.Get(ipSeries);
+                            if (catchValue is (int count, DateTime end))
+                                (rp, expiry) = (count + 1, end);
+                            Cache.Set(ipSeries, (rp, expiry), expiry);
+                        }
                         if (rp > repeat)
                         {
                             log?.Error(string.Format("{0} {1} için izin verilen erişim sayısı[{2}] aşıldı!", value, timeUnitString, repeat), ip);

@@ -29,31 +29,39 @@ namespace SmartLibrary.NetCore.Helpers
             using (var ms = new MemoryStream())
             {
                 response.Body = ms;
-                // Downstream output goes into the buffer. The original stream receives it only at
-                // the end.
-                await _next.Invoke(context);
-
-                if (IsEtagSupported(response))
+                try
                 {
-                    var checksum = CalculateChecksum(ms);
+                    // Downstream output goes into the buffer. The original stream receives it only
+                    // at the end.
+                    await _next.Invoke(context);
 
-                    response.Headers[HeaderNames.ETag] = checksum;
-
-                    // The whole If-None-Match value is compared with the checksum, so only a
-                    // single identical quoted tag matches. A match sends 304 and drops the
-                    // buffered body.
-                    if (context.Request.Headers.TryGetValue(HeaderNames.IfNoneMatch, out var etag))
+                    if (IsEtagSupported(response))
                     {
-                        if (checksum == etag)
+                        var checksum = CalculateChecksum(ms);
+
+                        response.Headers[HeaderNames.ETag] = checksum;
+
+                        // The whole If-None-Match value is compared with the checksum, so only a
+                        // single identical quoted tag matches. A match sends 304 and drops the
+                        // buffered body.
+                        if (context.Request.Headers.TryGetValue(HeaderNames.IfNoneMatch, out var etag))
                         {
-                            response.StatusCode = StatusCodes.Status304NotModified;
-                            return;
+                            if (checksum == etag)
+                            {
+                                response.StatusCode = StatusCodes.Status304NotModified;
+                                return;
+                            }
                         }
                     }
-                }
 
-                ms.Position = 0;
-                await ms.CopyToAsync(originalStream);
+                    ms.Position = 0;
+                    await ms.CopyToAsync(originalStream);
+                }
+                finally
+                {
+                    // Later writers, an exception handler among them, write to the client again.
+                    response.Body = originalStream;
+                }
             }
         }
 

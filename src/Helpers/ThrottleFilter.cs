@@ -10,6 +10,8 @@ namespace SmartLibrary.NetCore.Helpers
     /// </summary>
     internal static class ThrottleFilter
     {
+        private static readonly object countLock = new();
+
         /// <summary>
         /// Scurty katmanına post edilen parametreleri sınar ve gerektiği durumlarda aksiyon alır
         /// </summary>
@@ -55,9 +57,14 @@ namespace SmartLibrary.NetCore.Helpers
                         int multiple = rule.Multiple;
                         int throttle = (int)rule.TimeUnit.GetSeconds(multiple);
                         string cacheKey = $"{ip}-{proSeries}-{throttle}";
-                        var cachedData = SmartData.Get(cacheKey);
-                        if (cachedData != null) currentCount = (int)cachedData + 1;
-                        SmartData.Set(cacheKey, currentCount, DateTime.Now.AddSeconds(throttle));
+                        // The window ends a fixed time after its first request; later requests
+                        // count in it without moving its end. The lock keeps concurrent counts whole.
+                        DateTime expiry = DateTime.Now.AddSeconds(throttle);
+                        lock (countLock)
+                        {
+                            if (SmartData.Get(cacheKey) is (int count, DateTime end)) (currentCount, expiry) = (count + 1, end);
+                            SmartData.Set(cacheKey, (currentCount, expiry), expiry);
+                        }
 
                         if (currentCount > maxCount)
                         {

@@ -137,6 +137,9 @@ public class StartupTests
             Assert.Equal("body{margin:0}", reader.ReadToEnd());
         Assert.Equal("public, max-age=2592000", Assert.Single(served.Headers.NonValidated["Cache-Control"]));
 
+        // A signed-in user's page is kept by no shared cache, so the next caller gets a page of its own.
+        var personal = await client.SendAsync(AuthorizationTests.Req("GET", "/startupProbe/text", cookie: AuthorizationTests.CredentialCookie()));
+        Assert.Equal("max-age=86400, private", personal.Headers.CacheControl.ToString());
         var page = await client.GetAsync("/startupProbe/text");
         Assert.Equal("public, max-age=86400", page.Headers.CacheControl.ToString());
     }
@@ -187,6 +190,12 @@ public class StartupTests
         var again = new HttpRequestMessage(HttpMethod.Get, path);
         again.Headers.TryAddWithoutValidation("If-None-Match", etag);
         Assert.Equal(304, (int)(await client.SendAsync(again)).StatusCode);
+        if (!useETagger) return;
+
+        // An error inside the tagged part still reaches the client through the exception handler.
+        ExceptionConfigs.ExceptionHandlerPath = null;
+        var failed = await client.GetAsync("/startupProbe/boom");
+        Assert.Equal((500, "Bir hata oluştu!"), ((int)failed.StatusCode, await failed.Content.ReadAsStringAsync()));
     }
 
     [Fact]

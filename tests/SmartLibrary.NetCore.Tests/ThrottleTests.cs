@@ -15,6 +15,9 @@ public class ThrottleProbeController : SmartController
     [ThrottleFilter(Params = "1M2")]
     public string Limited() => "ok";
 
+    [ThrottleFilter(Params = "1S2")]
+    public string Steady() => "ok";
+
     [SAuthorize(Throttle = "1M1|10.77.0.0/16(3)|10.78.0.5(2)")]
     public string Shared() => "ok";
 }
@@ -50,6 +53,20 @@ public class ThrottleTests
         Assert.Equal(new[] { 200, 200, 429 }, await Codes(client, "/throttleProbe/limited", "10.66.0.2", 3));
         var browser = await client.SendAsync(AuthorizationTests.Req("GET", "/throttleProbe/limited", "10.66.0.2", "text/html"));
         Assert.StartsWith("https://errors.test/page?code=429&", browser.Headers.Location.ToString());
+    }
+
+    [Fact]
+    public async Task RequestsUnderTheRateKeepPassing()
+    {
+        await using var app = await TestHost.StartAsync(TestHost.Config(new AuthConfig { FilterLevel = AuthFilterLevel.AllowAll }));
+        var client = app.GetTestClient();
+        // Two a second are allowed; one every 0.6 s is under that, though each comes inside the
+        // second after the one before.
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.Equal(200, (await Codes(client, "/throttleProbe/steady", "10.66.0.3", 1))[0]);
+            await Task.Delay(600);
+        }
     }
 
     [Theory]
