@@ -86,8 +86,9 @@ namespace SmartLibrary.NetCore.Helpers
                     string tempFolder = ms.SelectFolder(cdnRootPath, "cdnTemps");
                     physicalPath = Path.Combine(tempFolder, $"{DateTime.Now:yyyyMMdd-HHmmssff}.{cdnUrl.Split('.').Last()}");
 
-                    HttpClient httpClient = new();
-                    HttpResponseMessage httpResult = await httpClient.GetAsync(cdnUrl);
+                    using HttpClient httpClient = new();
+                    using HttpResponseMessage httpResult = await httpClient.GetAsync(cdnUrl);
+                    httpResult.EnsureSuccessStatusCode();
                     using System.IO.Stream resultStream = await httpResult.Content.ReadAsStreamAsync();
                     using FileStream fileStream = File.Create(physicalPath);
                     await resultStream.CopyToAsync(fileStream);

@@ -101,8 +101,8 @@ namespace SmartLibrary.NetCore.Services
 
                 return response.Success(new
                 {
-                    FileCount = 0,
-                    FileLength = 0,
+                    FileCount = 1,
+                    FileLength = new FileInfo(filePath).Length,
                     model.AppID,
                     UploadTime = uploadTime,
                     FilePath = filePath,

@@ -34,7 +34,8 @@ public class ViewTests
 
         string html = await scope.ServiceProvider.GetRequiredService<IViewRenderService>().RenderToStringAsync("HeaderProbe", null);
         Assert.Equal("<title>Blog yazisi</title>", html.Trim());
+        // The page filled a copy: the stored header, shared by every request, stays as it was.
         Assert.Same(header, HTMLHeaderContainer.Get("blog"));
-        Assert.Equal(("Blog yazisi", null), (header.PageTitle, header.PageSubject));
+        Assert.Equal("Eski", header.PageTitle);
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
+using SmartLibrary.Extensions;
 using SmartLibrary.Models;
 using SmartLibrary.Statics;
 
@@ -15,6 +16,8 @@ namespace SmartLibrary.Helpers
                 model = new HTMLHeader();
                 HTMLHeaderContainer.Set(key, model);
             }
+            // Each page fills its own copy, so concurrent requests never share the stored header.
+            model = model.ToJson().ToModel<HTMLHeader>();
             model.PageTitle = ViewData["Title"]?.ToString();
             model.PageSubject = ViewData["Subject"]?.ToString();
             model.PageDescription = ViewData["Description"]?.ToString();

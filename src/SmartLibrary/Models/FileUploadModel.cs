@@ -47,7 +47,7 @@ namespace SmartLibrary.Models
 
             if (FormFile != null)
             {
-                fileExtension = FormFile.FileName.Split('.').LastOrDefault()!;
+                fileExtension = FormFile.FileName.Contains('.') ? FormFile.FileName.Split('.').Last() : string.Empty;
                 fileName = FormFile.FileName.Replace("." + fileExtension, "");
             }
 

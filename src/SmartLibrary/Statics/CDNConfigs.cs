@@ -15,7 +15,7 @@ namespace SmartLibrary.Statics
 
         public static bool IsAllowedFile(byte[] fileBytes, string extension)
         {
-            var allowedFile = AllowedFiles.FirstOrDefault(x => x.Extension.Equals(extension, StringComparison.CurrentCultureIgnoreCase));
+            var allowedFile = AllowedFiles.FirstOrDefault(x => x.Extension.Equals(extension, StringComparison.OrdinalIgnoreCase));
             if (allowedFile == null) return false;
             foreach (var fileSignature in allowedFile.HexSignatures)
             {

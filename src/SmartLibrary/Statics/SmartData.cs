@@ -6,6 +6,7 @@ using SmartLibrary.Logger;
 using SmartLibrary.Models;
 using SmartLibrary.Stream;
 using Microsoft.Extensions.Caching.Memory;
+using System.Collections.Concurrent;
 
 namespace SmartLibrary.Statics
 {
@@ -243,7 +244,7 @@ namespace SmartLibrary.Statics
         #region Önbelleği Tutan Ana Değişkenler
         private static MemoryCache Cache { get; } = new(new MemoryCacheOptions());
 
-        private static Dictionary<string, CacheOptions>? Options { get; set; } = new();
+        private static ConcurrentDictionary<string, CacheOptions>? Options { get; set; } = new();
         #endregion
 
         #region Önbellek Seçenekleri Metotları
@@ -276,7 +277,7 @@ namespace SmartLibrary.Statics
 
         private static void DelCacheOptions(string key)
         {
-            Options?.Remove(key);
+            Options?.TryRemove(key, out _);
         }
 
         /// <summary>
