@@ -19,13 +19,13 @@ namespace SmartLibrary.NetCore
         {
             try
             {
-                log.Trace("Captcha modeli istendi", ip, (long)0,
+                log.Trace("Captcha modeli istendi", ip, 0,
                     new { key, seconds, withImage, width, height, backColor, foreColor }, ua: agent);
                 return smartCaptcha.Generate(key, seconds, withImage, width, height, backColor, foreColor);
             }
             catch (Exception exc)
             {
-                log.TryCatch("Capcha modeli teslim etme", ip, (long)0,
+                log.TryCatch("Capcha modeli teslim etme", ip, 0,
                     new { key, seconds, withImage, width, height, backColor, foreColor }, exc: exc);
                 throw;
             }
@@ -37,16 +37,15 @@ namespace SmartLibrary.NetCore
         {
             try
             {
-                log.Trace("Captcha resmi istendi", ip, (long)0,
+                log.Trace("Captcha resmi istendi", ip, 0,
                     new { key, seconds, width, height, backColor, foreColor }, ua: agent);
                 var captcha = await smartCaptcha
                     .GenerateAsync(key, seconds, true, width, height, backColor, foreColor);
-                System.IO.Stream stream = new MemoryStream(captcha.ImageContent);
-                return new FileStreamResult(stream, "image/png");
+                return new FileStreamResult(new MemoryStream(captcha.ImageContent), "image/png");
             }
             catch (Exception exc)
             {
-                log.TryCatch("Capcha resmi teslim etme", ip, (long)0,
+                log.TryCatch("Capcha resmi teslim etme", ip, 0,
                     new { key, seconds, width, height, backColor, foreColor }, exc: exc);
                 throw;
             }

@@ -24,7 +24,7 @@ namespace SmartLibrary.NetCore
             try
             {
                 if (!IsAppUrl(url))
-                    throw new Exception(log.Critical("[url] değeri boş ya da gerçersiz olamaz!", (string?)null, (long)0, new { rt, vt, url }));
+                    throw new Exception(log.Critical("[url] değeri boş ya da gerçersiz olamaz!", null, 0, new { rt, vt, url }));
                 var enKey = Cryptography.Keys.DynamicKey;
                 var redirectionExpiryTime = Dynamic.Decrypt(vt, enKey).GetTryValue(mDT.Default);
                 if (redirectionExpiryTime.ExpiryIsValid(true))
@@ -54,13 +54,13 @@ namespace SmartLibrary.NetCore
                         httpContext.SetRefreshToken(rt);
                         return Redirect(url);
                     }
-                    else throw new Exception(log.Critical("[rt] değeri boş ya da gerçersiz olamaz!", (string?)null, (long)0, new { rt, vt, url })) ;
+                    else throw new Exception(log.Critical("[rt] değeri boş ya da gerçersiz olamaz!", null, 0, new { rt, vt, url })) ;
                 }
-                throw new Exception(log.Critical("[vt] değeri boş ya da gerçersiz olamaz!", (string?)null, (long)0, new { rt, vt, url }));
+                throw new Exception(log.Critical("[vt] değeri boş ya da gerçersiz olamaz!", null, 0, new { rt, vt, url }));
             }
             catch (Exception exc)
             {
-                log.TryCatch("Yetki bilgilerini işleme", (string?)null, (long)0, new { rt, vt, url }, exc: exc);
+                log.TryCatch("Yetki bilgilerini işleme", null, 0, new { rt, vt, url }, exc: exc);
                 throw new Exception("[vt] değeri boş ya da gerçersiz olamaz!", exc);
             }
         }

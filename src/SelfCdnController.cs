@@ -30,7 +30,7 @@ namespace SmartLibrary.NetCore
         [HttpPost]
         public async Task<ResponseModel> Upload(FileUploadModel model)
         {
-            log.Trace("Dosya yükleme başvurusu yapıldı", (string?)null, 0, model);
+            log.Trace("Dosya yükleme başvurusu yapıldı", null, 0, model);
             return await uploadEngine.UploadFile(model, Publics.AppID, httpContext.GetHost());
         }
 
@@ -38,7 +38,7 @@ namespace SmartLibrary.NetCore
         public async Task<ResponseModel> Remove(string val)
         {
             var response = new ResponseModel();
-            log.Trace("Dosya kaldırma başvurusu yapıldı", (string?)null, 0, val);
+            log.Trace("Dosya kaldırma başvurusu yapıldı", null, 0, val);
             string filePath = await env.GetPhysicalPathFromUrl(val, "selfcdn");
             bool removed = System.IO.File.Exists(filePath);
             if (removed) System.IO.File.Delete(filePath);
@@ -52,7 +52,7 @@ namespace SmartLibrary.NetCore
         [HttpPost]
         public async Task<ResponseModel> UploadText([FromBody] TextUploadModel model)
         {
-            log.Trace("Metin yükleme başvurusu yapıldı", (string?)null, 0, model);
+            log.Trace("Metin yükleme başvurusu yapıldı", null, 0, model);
             return await uploadEngine.UploadText(model);
         }
 
@@ -60,7 +60,7 @@ namespace SmartLibrary.NetCore
         public async Task<ResponseModel> RemoveText(string fileUrl)
         {
             var response = new ResponseModel();
-            log.Trace("Metin kaldırma başvurusu yapıldı", (string?)null, 0, fileUrl);
+            log.Trace("Metin kaldırma başvurusu yapıldı", null, 0, fileUrl);
             string filePath = await env.GetPhysicalPathFromUrl(fileUrl, "selfcdn");
             bool removed = System.IO.File.Exists(filePath);
             if (removed) System.IO.File.Delete(filePath);

@@ -57,7 +57,7 @@ namespace SmartLibrary.NetCore
 
 
             HttpStatusModel result = null;
-            var stopWatch = (DurationState)null;
+            DurationState stopWatch = null;
 
             // The timer exists only when logging is on. Its uses sit inside log?. calls, so their
             // arguments are not evaluated when log is null.

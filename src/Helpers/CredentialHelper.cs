@@ -37,8 +37,8 @@ namespace SmartLibrary.NetCore.Helpers
 
                         if (value.IsValid())
                             return migrated ?
-                                (SmartLibrary.Models.Credential)value.ToModel<Credential>(new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error }) :
-                                (SmartLibrary.Models.Credential)value.ToModel<Credential>();
+                                value.ToModel<Credential>(new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error }) :
+                                value.ToModel<Credential>();
                     }
                 }
             }

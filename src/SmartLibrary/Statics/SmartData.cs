@@ -116,13 +116,13 @@ namespace SmartLibrary.Statics
                     }
                     catch (Exception exc)
                     {
-                        log.TryCatch("Akıllı veri havuzundan veri getirme", (string?)null, (long)0, new { key, options }, exc: exc);
+                        log.TryCatch("Akıllı veri havuzundan veri getirme", null, 0, new { key, options }, exc: exc);
                         if (options.BackupToLocal)
                         {
                             string recordPath = GetBackupFilePath(key);
                             if (File.Exists(recordPath))
                             {
-                                log.Info("Yerel yedekleme dosyasından veri okundu", (string?)null, (long)0, key: key);
+                                log.Info("Yerel yedekleme dosyasından veri okundu", null, 0, key: key);
                                 r = RenewalWithFilePath(recordPath);
                             }
                             else throw;
