@@ -58,16 +58,16 @@ namespace SmartLibrary.NetCore
         /// </summary>
         public static bool IsAPIRequest(this HttpRequest request)
         {
-            var xMLHttpReq = false;
+            var isXmlHttpReq = false;
             var isJsonRes = false;
             if (request.Headers is not null)
             {
                 if (request.Headers.ContainsKey("X-Requested-With"))
-                    xMLHttpReq = request.Headers.XRequestedWith == "XMLHttpRequest";
+                    isXmlHttpReq = request.Headers.XRequestedWith == "XMLHttpRequest";
                 if(request.Headers.ContainsKey("Accept"))
                     isJsonRes = request.Headers.Accept.ToString().ToLower().Contains("application/json");
             }
-            return xMLHttpReq || isJsonRes;
+            return isXmlHttpReq || isJsonRes;
         }
 
         public static bool IsAPIRequest(this HttpContext httpContext) => IsAPIRequest(httpContext.Request);

@@ -22,11 +22,11 @@ namespace SmartLibrary.NetCore
 
             try
             {
-                // If decryption or conversion fails, jmxt takes mDT.Default, which then has to
-                // fail the expiry check.
-                DateTime jmxt = Dynamic.Decrypt(vt, Cryptography.Keys.DynamicKey).GetTryValue<DateTime>(mDT.Default);
+                // If decryption or conversion fails, redirectionExpiryTime takes mDT.Default, which
+                // then has to fail the expiry check.
+                DateTime redirectionExpiryTime = Dynamic.Decrypt(vt, Cryptography.Keys.DynamicKey).GetTryValue<DateTime>(mDT.Default);
 
-                if (jmxt.ExpiryIsValid(false))
+                if (redirectionExpiryTime.ExpiryIsValid(false))
                 {
                     // res and ces are lifetimes in seconds counted from now, e.g. res 3600 stores
                     // a refresh token expiring one hour later.

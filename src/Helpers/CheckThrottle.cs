@@ -33,7 +33,7 @@ namespace SmartLibrary.NetCore.Helpers
                     TimeUnit timeUnit = TimeUnit.Day;
                     int second = 0;
                     int repeat = 0;
-                    int rp = 1;
+                    int currentCount = 1;
                     string ipSeries = string.Empty;
                     string[] limitSub = null;
                     int ipAdressIndex = 0;
@@ -46,7 +46,7 @@ namespace SmartLibrary.NetCore.Helpers
                     {
                         // Every rule starts counting at one, so a leftover count from the previous
                         // rule is not reused.
-                        rp = 1;
+                        currentCount = 1;
                         // The unit letter is also the split separator, and the first letter found
                         // wins in D, H, M, S order.
                         if (param.Contains("D"))
@@ -107,17 +107,17 @@ namespace SmartLibrary.NetCore.Helpers
                         DateTime expiry = DateTime.Now.AddSeconds(second);
                         lock (countLock)
                         {
-                            object catchValue = Cache.Get(ipSeries);
-                            if (catchValue is (int count, DateTime end))
-                                (rp, expiry) = (count + 1, end);
-                            Cache.Set(ipSeries, (rp, expiry), expiry);
+                            object cacheValue = Cache.Get(ipSeries);
+                            if (cacheValue is (int count, DateTime end))
+                                (currentCount, expiry) = (count + 1, end);
+                            Cache.Set(ipSeries, (currentCount, expiry), expiry);
                         }
-                        if (rp > repeat)
+                        if (currentCount > repeat)
                         {
                             log?.Error(string.Format("{0} {1} için izin verilen erişim sayısı[{2}] aşıldı!", value, timeUnitString, repeat), ip);
                             // With a limit of 10, the 11th request is refused and the 21st also
                             // blocks the address.
-                            if (rp > repeat * 2)
+                            if (currentCount > repeat * 2)
                             {
                                 log?.Info("Erişim konusunda ısrarcı olunduğu için ip engellendi", ip);
                                 IP.Block(ip);

@@ -97,7 +97,7 @@ namespace SmartLibrary.NetCore.Services
 
                 // The code joins the app label, the upload time down to microseconds and an
                 // 8-character random part, e.g. 0001-250101120000123456-XXXXXXXX.
-                string quidCode = $"{appKey}-{uploadTime:yyMMddHHmmssffffff}-{randomCode}";
+                string fileCode = $"{appKey}-{uploadTime:yyMMddHHmmssffffff}-{randomCode}";
 
                 return response.Success(new
                 {
@@ -107,7 +107,7 @@ namespace SmartLibrary.NetCore.Services
                     UploadTime = uploadTime,
                     FilePath = filePath,
                     FileUri = fileUri,
-                    FileCode = quidCode
+                    FileCode = fileCode
                 });
             }
             catch (Exception exc)

@@ -30,11 +30,11 @@ namespace SmartLibrary.Statics
         /// <param name="expiryTime">Sürenin geçeceği saat ve dakika</param>
         public static void Set(string key, object val, DateTime expiryTime)
         {
-            DateTimeSpan spn = new(expiryTime, DateTime.Now);
+            DateTimeSpan span = new(expiryTime, DateTime.Now);
             Set(key, val, new CacheOptions()
             {
                 AutoRenewal = false,
-                ExpiryTime = new TimeSpan(spn.TotalTicks),
+                ExpiryTime = new TimeSpan(span.TotalTicks),
             });
         }
 
@@ -97,8 +97,8 @@ namespace SmartLibrary.Statics
         /// <returns>Akıllı veri havuzunda bulunan 'object' değer. Eğer yoksa önbellek oluştuurucu seçeneklerine göre null gelebilir.</returns>
         public static object Get(string key)
         {
-            object r = Cache.Get(key);
-            if (r is null)
+            object value = Cache.Get(key);
+            if (value is null)
             {
                 var options = GetCacheOptions(key);
                 if (options != null && AutoRenewal(options, key))
@@ -106,13 +106,13 @@ namespace SmartLibrary.Statics
                     try
                     {
                         if (options.RenewalRequestInfo != null)
-                            r = RenewalWithRequestInfo(options.RenewalRequestInfo);
+                            value = RenewalWithRequestInfo(options.RenewalRequestInfo);
                         else if (options.RenewalSQLInfo != null)
-                            r = RenewalWithSQLInfo(options.RenewalSQLInfo);
+                            value = RenewalWithSQLInfo(options.RenewalSQLInfo);
                         else if (options.RenewalFilePath.IsValid())
-                            r = RenewalWithFilePath(options.RenewalFilePath);
-                        if (r != null)
-                            Set(key, r, options);
+                            value = RenewalWithFilePath(options.RenewalFilePath);
+                        if (value != null)
+                            Set(key, value, options);
                     }
                     catch (Exception exc)
                     {
@@ -123,7 +123,7 @@ namespace SmartLibrary.Statics
                             if (File.Exists(recordPath))
                             {
                                 log.Info("Yerel yedekleme dosyasından veri okundu", null, 0, key: key);
-                                r = RenewalWithFilePath(recordPath);
+                                value = RenewalWithFilePath(recordPath);
                             }
                             else throw;
                         }
@@ -132,7 +132,7 @@ namespace SmartLibrary.Statics
                     }
                 }
             }
-            return r;
+            return value;
         }
 
         /// <summary>
@@ -145,7 +145,7 @@ namespace SmartLibrary.Statics
         {
             try
             {
-                var rqst = new RequestModel
+                var request = new RequestModel
                 {
                     Url = requestInfo.Url,
                     Type = requestInfo.Type,
@@ -160,15 +160,14 @@ namespace SmartLibrary.Statics
                     GetResponseHeaders = requestInfo.GetResponseHeaders,
                     PassSSLPolicyErrors = requestInfo.PassSSLPolicyErrors
                 };
-                var rspn = rqst.ReturnResponseModel();
-                if (rspn.IsSuccessful)
+                var response = request.ReturnResponseModel();
+                if (response.IsSuccessful)
                 {
-                    return rspn.Result;
+                    return response.Result;
                 }
                 else
                 {
-                    var scex = rspn.ToJson();
-                    throw new Exception(rspn.Message, new Exception(scex));
+                    throw new Exception(response.Message, new Exception(response.ToJson()));
                 }
             }
             catch (Exception)
