@@ -14,8 +14,7 @@ public static class AccessTokenExtensions
     {
         try
         {
-            var token = context.GetTokenDataFromContainer(AuthTokenType.AccessToken);
-            return token;
+            return context.GetTokenDataFromContainer(AuthTokenType.AccessToken);
         }
         catch (Exception ex)
         {

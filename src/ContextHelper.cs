@@ -216,8 +216,7 @@ namespace SmartLibrary.NetCore
                     {
                         foreach (var qval in q.Value)
                         {
-                            bool xssValidationResult = qval!.ToString().ContainsXSSKeywords();
-                            if (xssValidationResult)
+                            if (qval!.ToString().ContainsXSSKeywords())
                             {
                                 response.Code = 400;
                                 response.Message = "Olası XSS saldırısı tespit edildi!";
@@ -230,8 +229,7 @@ namespace SmartLibrary.NetCore
                 {
                     foreach (var rq in context.Request.RouteValues)
                     {
-                        bool xssValidationResult = rq.Value!.ToString()!.ContainsXSSKeywords();
-                        if (xssValidationResult)
+                        if (rq.Value!.ToString()!.ContainsXSSKeywords())
                         {
                             response.Code = 400;
                             response.Message = "Olası XSS saldırısı tespit edildi!";
@@ -257,8 +255,7 @@ namespace SmartLibrary.NetCore
                                              .ReadToEndAsync()
                                              .Result;
                     context.Request.Body.Position = 0;
-                    bool xssValidationResult = body.ContainsXSSKeywords();
-                    if (xssValidationResult)
+                    if (body.ContainsXSSKeywords())
                     {
                         response.Code = 400;
                         response.Message = "Olası XSS saldırısı tespit edildi!";
@@ -278,18 +275,14 @@ namespace SmartLibrary.NetCore
             {
                 if (SecurityDefinitions.ServerSideSecurityReportUri.IsValid())
                 {
-                    var statusCode = response.Code;
-                    var blockedUri = GetHost(context);
-                    var referrer = GetReferer(context);
-                    var documentUri = GetRequestUrl(context);
                     var cspRequest = new CspReportRequest
                     {
                         CspReport = new CspReport
                         {
-                            BlockedUri = blockedUri,
-                            DocumentUri = documentUri,
-                            Referrer = referrer,
-                            StatusCode = statusCode,
+                            BlockedUri = GetHost(context),
+                            DocumentUri = GetRequestUrl(context),
+                            Referrer = GetReferer(context),
+                            StatusCode = response.Code,
                             SourceFile = ConvertExtensions.ToJson(response.Values)
                         }
                     };

@@ -29,8 +29,7 @@ public static class RefreshTokenExtensions
     {
         try
         {
-            var token = context.GetTokenDataFromContainer(AuthTokenType.RefreshToken);
-            return token;
+            return context.GetTokenDataFromContainer(AuthTokenType.RefreshToken);
         }
         catch (Exception ex)
         {

@@ -864,9 +864,8 @@ public class SmartStartup : IDisposable
                         }
                         else
                         {
-                            IHeaderDictionary headers = ctx.Context.Response.Headers;
                             // Replaces the Cache-Control that CachingResponse set for every response.
-                            headers["Cache-Control"] = $"public, max-age={cachePeriod}";
+                            ctx.Context.Response.Headers["Cache-Control"] = $"public, max-age={cachePeriod}";
                         }
                     },
                 });

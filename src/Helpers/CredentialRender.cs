@@ -16,11 +16,7 @@ namespace SmartLibrary.NetCore.Helpers
         /// </summary>
         public static Credential RenderFromToken(string token)
         {
-            string _authorizationSchema = AuthContainer.Schema;
-            var _tokenCryptographyEngineType = AuthContainer.Configuration.TokenCryptoEngine;
-            var _cryptographKey = AuthContainer.Configuration.TokenCryptoKey;
-            var _forceConvertToModel = AuthContainer.Configuration.ForceConvertToModel;
-            return RenderFromToken(token, _authorizationSchema, _tokenCryptographyEngineType, _cryptographKey, _forceConvertToModel);
+            return RenderFromToken(token, AuthContainer.Schema, AuthContainer.Configuration.TokenCryptoEngine, AuthContainer.Configuration.TokenCryptoKey, AuthContainer.Configuration.ForceConvertToModel);
         }
 
         /// <summary>

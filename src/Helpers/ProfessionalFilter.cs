@@ -52,9 +52,7 @@ namespace SmartLibrary.NetCore.Helpers
                     case "allow": return new(100);
                     case "block": return new(405) { Message = "Bu erişim yönetici tarafından geçici olarak ya da tamamen engellendi!", Description = "Bu işlem sistemde bloke edilmiş!", Values = context.GetRequestUrl() };
                     case "check":
-                        var res = await context.CredentialPreCheck();
-                        HttpStatusModel status = res.Item1;
-                        Credential credential = res.Item2;
+                        var (status, credential) = await context.CredentialPreCheck();
                         if (status.Code != 100) return status;
 
                         #region Application ID Checking

@@ -25,9 +25,7 @@ namespace SmartLibrary.NetCore.Helpers
                 HttpStatusModel throttleStatus = ThrottleFilter.Execute(authParams.Throttle, ip, proSeries, log);
                 if (throttleStatus.Code != 100) return throttleStatus;
 
-                var res = await context.CredentialPreCheck();
-                HttpStatusModel status = res.Item1;
-                Credential credential = res.Item2;
+                var (status, credential) = await context.CredentialPreCheck();
                 if (status.Code != 100) return status;
 
                 if (AuthContainer.Configuration.CheckApplicationID)

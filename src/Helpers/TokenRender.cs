@@ -17,10 +17,7 @@ namespace SmartLibrary.NetCore.Helpers
         /// </summary>
         public static KeyValuePair<string, string> ToTokenPair(this Credential model)
         {
-            string authorizationSchema = AuthContainer.Schema;
-            CryptoEngine tokenCryptographyEngineType = AuthContainer.Configuration.TokenCryptoEngine;
-            string cryptographKey = AuthContainer.Configuration.TokenCryptoKey;
-            return ToTokenPair(model, authorizationSchema, tokenCryptographyEngineType, cryptographKey);
+            return ToTokenPair(model, AuthContainer.Schema, AuthContainer.Configuration.TokenCryptoEngine, AuthContainer.Configuration.TokenCryptoKey);
         }
 
         /// <summary>

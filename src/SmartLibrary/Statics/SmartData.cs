@@ -205,8 +205,7 @@ namespace SmartLibrary.Statics
         {
             try
             {
-                var data = File.ReadAllText(filePath);
-                return data;
+                return File.ReadAllText(filePath);
             }
             catch (Exception)
             {
