@@ -40,7 +40,7 @@ namespace SmartLibrary.NetCore.Filters
             string ip = http.HttpContext.GetIP();
             if (IP.IsBlocked(ip))
             {
-                http.Result = new StatusCodeResult(403);
+                http.Result = new StatusCodeResult(StatusCodes.Status403Forbidden);
                 return;
             }
 

@@ -43,7 +43,7 @@ namespace SmartLibrary.NetCore.Midlewares
             // Blocked IPs get a bare 403 before any timing, logging or other work is done.
             if (IP.IsBlocked(uniqueIP))
             {
-                context.Response.StatusCode = 403;
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
                 return;
             }
 

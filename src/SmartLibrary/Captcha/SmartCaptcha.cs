@@ -1,11 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Http;
 using SkiaSharp;
 using SmartLibrary.Common.Statics;
 using SmartLibrary.NetCore;
-using StjIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
-using StjCondition = System.Text.Json.Serialization.JsonIgnoreCondition;
 
 namespace SmartLibrary.Captcha
 {
@@ -16,22 +15,22 @@ namespace SmartLibrary.Captcha
     public class CaptchaModel
     {
         [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
-        [StjIgnore(Condition = StjCondition.WhenWritingNull)]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string Code { get; set; }
 
         [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
-        [StjIgnore(Condition = StjCondition.WhenWritingNull)]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public byte[] ImageContent { get; set; }
 
         /// <summary>
         /// Salt and SHA-256 of salt + code, as "salt:hash" in hex.
         /// </summary>
         [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
-        [StjIgnore(Condition = StjCondition.WhenWritingNull)]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string Hash { get; set; }
 
         [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
-        [StjIgnore(Condition = StjCondition.WhenWritingNull)]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public DateTime? Expire { get; set; }
     }
 
