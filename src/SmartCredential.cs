@@ -311,7 +311,7 @@ namespace SmartLibrary.NetCore
         /// </summary>
         /// <param name="id">子项标识</param>
         /// <param name="updateChanges"></param>
-        public void AddAccountTypeID(Int32 id, bool updateChanges = true)
+        public void AddAccountTypeID(int id, bool updateChanges = true)
         {
             // Like the other Add methods, an ID that is already present is not appended again.
             if (!model.HasAccountTypeID(id)) model.AccountTypeIDs.Add(id);

@@ -16,6 +16,7 @@ using SmartLibrary.Captcha;
 using SmartLibrary.Common;
 using SmartLibrary.Common.Helpers;
 using SmartLibrary.Common.Statics;
+using SmartLibrary.NetCore.Helpers;
 using SmartLibrary.NetCore.Midlewares;
 using SmartLibrary.NetCore.Services;
 using SmartLibrary.Crypto;
@@ -598,7 +599,7 @@ public class SmartStartup : IDisposable
         UseResponseCaching(ref app, config);
         SetResponseHeaders(ref app, config);
         if (config.UseETagger)
-            Helpers.ApplicationBuilderExtensions.UseETagger(app);
+            app.UseETagger();
         UseHttpsRedirection(ref app, config);
         SetStaticFiles(ref app, isDevelopment, config);
         UseSession(ref app, config);
